@@ -203,7 +203,7 @@ namespace WelveVo.Setup
                     using (var pen = new Pen(done ? Theme.Teal : Color.FromArgb(50, 75, 110), 2f))
                         g.DrawLine(pen, 43, y + 30, 43, y + 46);
                 TextRenderer.DrawText(g, Steps[i], active ? Theme.Bold : Theme.Base, new Point(70, y + 4),
-                    active ? Color.White : (done ? Color.FromArgb(190, 210, 235) : Color.FromArgb(120, 145, 180)));
+                    active ? Color.White : (done ? Color.FromArgb(190, 210, 235) : Color.FromArgb(120, 145, 180)), TextFormatFlags.NoPrefix);
                 y += 50;
             }
             TextRenderer.DrawText(g, "Secure keyboard macros\r\nfor Remote Desktop", Theme.Small, new Rectangle(30, Height - 64, Width - 40, 40), Color.FromArgb(120, 145, 180));

@@ -6,141 +6,6 @@ using System.Windows.Forms;
 
 namespace WelveVo.UI
 {
-    internal sealed class ToggleSwitch : CheckBox
-    {
-        private float _anim;
-        private string _desc;
-        public string Description { get => _desc; set { _desc = value; AccessibleDescription = value; Invalidate(); } }
-
-        private readonly Timer _t = new Timer { Interval = 12 };
-        public ToggleSwitch()
-        {
-            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            AutoSize = false;
-            Cursor = Cursors.Hand;
-            Font = Theme.Bold;
-            Height = 52;
-            _t.Tick += (_, _) =>
-            {
-                float target = Checked ? 1 : 0;
-                // Each tick moves _anim 35% of the remaining distance toward the target, so the
-                // knob eases out. From 0 the values run 0.35, 0.58, 0.73, and the gap after n
-                // ticks is 0.65^n.
-                _anim += (target - _anim) * 0.35f;
-                // The geometric approach never lands exactly on the target. Snapping once within
-                // 0.02 (after about 10 ticks, since 0.65^10 ≈ 0.013) is what lets the timer stop.
-                if (Math.Abs(target - _anim) < 0.02f) { _anim = target; _t.Stop(); }
-                Invalidate();
-            };
-        }
-        protected override void OnCheckedChanged(EventArgs e)
-        {
-            base.OnCheckedChanged(e);
-            // Without a handle there is nothing to animate, and with ReduceMotion the knob jumps.
-            // Both cases set the final position directly so painting never shows a stale _anim.
-            if (IsHandleCreated && !Theme.ReduceMotion) _t.Start();
-            else { _anim = Checked ? 1 : 0; Invalidate(); }
-        }
-        protected override void OnEnabledChanged(EventArgs e) { base.OnEnabledChanged(e); Invalidate(); }
-        protected override void OnPaint(PaintEventArgs e)
-        {
-            var g = e.Graphics;
-            // The area outside the rounded track takes the parent's color so the control blends
-            // into whatever card hosts it.
-            g.Clear(Parent?.BackColor ?? Theme.Card);
-            Theme.Smooth(g);
-            // The track is 44×24 logical pixels, scaled to the control's DPI.
-            int sw = LogicalToDeviceUnits(44), sh = LogicalToDeviceUnits(24);
-            var sr = new RectangleF(Width - sw - 2, (Height - sh) / 2f, sw, sh);
-            var trackOn = Enabled ? Theme.Accent : Theme.Blend(Theme.Card, Theme.Accent, 0.45f);
-            var trackOff = Enabled ? Theme.Subtle : Theme.Border;
-            using (var p = Theme.RoundPath(sr, sh / 2f))
-            using (var b = new SolidBrush(Theme.Blend(trackOff, trackOn, _anim)))
-                g.FillPath(b, p);
-            float knob = sh - 6;
-            // The knob travels from 3 px inside the left edge to 3 px inside the right edge. At 96
-            // DPI the knob is 18 px and the travel is 44 - 18 - 6 = 20 px.
-            float kx = sr.X + 3 + (sw - knob - 6) * _anim;
-            // The shadow is the knob shape drawn 1 px lower, underneath the white knob.
-            using (var shadow = new SolidBrush(Color.FromArgb(40, 0, 0, 0)))
-                g.FillEllipse(shadow, kx, sr.Y + 4, knob, knob);
-            g.FillEllipse(Brushes.White, kx, sr.Y + 3, knob, knob);
-            // The text stops 16 px short of the switch, which itself sits 2 px from the right
-            // edge.
-            int textW = Width - sw - 16;
-            bool hasDesc = !string.IsNullOrEmpty(Description);
-            var txtCol = Enabled ? Theme.Text : Theme.Muted;
-            // With a description, the title takes a 22 px band from y=6 and the description fills
-            // from y=27 down. Without one, the title is centered over the full height.
-            TextRenderer.DrawText(g, Text, Font, new Rectangle(0, hasDesc ? 6 : 0, textW, hasDesc ? 22 : Height), txtCol, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
-            if (hasDesc)
-                TextRenderer.DrawText(g, Description, Theme.Small, new Rectangle(0, 27, textW, Height - 27), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.WordBreak);
-            // The focus ring is drawn only when keyboard cues are showing, not after mouse clicks.
-            if (Focused && ShowFocusCues)
-            {
-                using (var acc = new Pen(Theme.Accent, 2f))
-                    g.DrawRectangle(acc, sr.X - 3, sr.Y - 3, sr.Width + 6, sr.Height + 6);
-            }
-        }
-    }
-
-    internal sealed class NavButton : Control
-    {
-        private bool _hover, _selected;
-        public bool Selected { get => _selected; set { _selected = value; Invalidate(); } }
-        public string Glyph { get; set; } = "";
-
-        public NavButton()
-        {
-            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            Height = 44; Dock = DockStyle.Top; Cursor = Cursors.Hand;
-            Font = Theme.Bold; TabStop = true;
-            AccessibleRole = AccessibleRole.PushButton;
-        }
-
-        protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
-        protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            // Control does not turn Enter or Space into a click by itself. This gives keyboard
-            // users the same activation as the mouse.
-            if (e.KeyCode is Keys.Return or Keys.Space) OnClick(EventArgs.Empty);
-            base.OnKeyDown(e);
-        }
-        protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }
-        protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
-
-        protected override void OnPaint(PaintEventArgs e)
-        {
-            var g = e.Graphics;
-            g.Clear(Theme.Primary);
-            Theme.Smooth(g);
-            var r = new RectangleF(10, 3, Width - 20, Height - 6);
-            // Selected takes precedence over hover for the fill color.
-            if (_selected || _hover)
-                using (var p = Theme.RoundPath(r, 8))
-                using (var b = new SolidBrush(_selected ? Color.FromArgb(34, 60, 100) : Theme.PrimaryLight))
-                    g.FillPath(b, p);
-            if (_selected)
-                using (var b = new LinearGradientBrush(new Rectangle(10, 10, 4, Height - 20), Theme.Teal, Theme.Accent, LinearGradientMode.Vertical))
-                using (var p = Theme.RoundPath(new RectangleF(10, 12, 4, Height - 24), 2))
-                    g.FillPath(b, p);
-            if (Focused && ShowFocusCues)
-                using (var fp = new Pen(Theme.Teal, 2f))
-                using (var p = Theme.RoundPath(r, 8))
-                    g.DrawPath(fp, p);
-            var col = _selected ? Color.White : Color.FromArgb(180, 196, 220);
-            // The icon font is disposed after every paint. When it is null, no glyph is drawn and
-            // the text moves left from x=58 to x=26.
-            using (var fi = Theme.Icons(12))
-            {
-                if (fi != null)
-                    TextRenderer.DrawText(g, Glyph, fi, new Rectangle(26, 0, 26, Height), _selected ? Theme.Teal : col, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-                TextRenderer.DrawText(g, Text, Font, new Rectangle(fi != null ? 58 : 26, 0, Width - 60, Height), col, TextFormatFlags.VerticalCenter);
-            }
-        }
-    }
-
     /// <summary>Card with double-buffered painting and an optional header.</summary>
     internal class CardPanel : Panel
     {
@@ -205,8 +70,9 @@ namespace WelveVo.UI
             base.OnPaint(e);
             var g = e.Graphics;
             // This is the scale relative to 96 DPI. At 144 DPI it is 1.5: a 24 px margin, a 60 px
-            // badge, and a compact threshold of 285 px.
-            float dpi = DeviceDpi / 96f;
+            // badge, and a compact threshold of 285 px. (Theme.Scale stands in for DeviceDpi, which
+            // Mono's Windows Forms lacks.)
+            float dpi = Theme.Scale(96) / 96f;
             int iconSize = (int)(16 * dpi), badge = (int)(40 * dpi);
             // Tiles narrower than 190 logical px drop the badge, and the text starts at the left
             // margin.

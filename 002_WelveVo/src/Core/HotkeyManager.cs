@@ -17,8 +17,8 @@ public sealed class HotkeyManager : NativeWindow, IDisposable
 
     public HotkeyManager()
     {
-        // A message-only window is enough to receive WM_HOTKEY and never appears on screen.
-        CreateHandle(new CreateParams { Caption = "WelveVo.Messages", Parent = new IntPtr(-3) }); // HWND_MESSAGE
+        // A hidden window is enough to receive WM_HOTKEY and never appears on screen.
+        CreateHandle(new CreateParams { Caption = "WelveVo.Messages" });
     }
 
     public bool Register(Guid macroId, HotkeyBinding hk, out string? error)
@@ -63,6 +63,12 @@ public sealed class HotkeyManager : NativeWindow, IDisposable
     {
         UnregisterAll();
         // Hotkeys belong to the handle, so they are unregistered before the window is destroyed.
-        if (Handle != IntPtr.Zero) DestroyHandle();
+        // Mono's X11 driver takes every window it destroys for a control's and throws
+        // InvalidCastException for a plain NativeWindow; there the window goes with the process.
+        if (Handle != IntPtr.Zero)
+        {
+            try { DestroyHandle(); }
+            catch (InvalidCastException) { ReleaseHandle(); }
+        }
     }
 }

@@ -59,7 +59,7 @@ public sealed class RdpBridge : IDisposable
     /// <summary>
     /// True if any tracked modifier is held, including the Windows-logo key.
     /// </summary>
-    public static bool ModifiersHeld => Volatile.Read(in _mods) != 0;
+    public static bool ModifiersHeld => Volatile.Read(ref _mods) != 0;
 
     public static bool InRemoteSession => SystemInformation.TerminalServerSession;
 
@@ -79,7 +79,7 @@ public sealed class RdpBridge : IDisposable
     /// A bit is shared by the left, right and generic key. The live key state covers cases where
     /// one side is released while the other is still held.
     /// </summary>
-    private static bool Mod(int bit, int vk) => (Volatile.Read(in _mods) & bit) != 0 || Down(vk);
+    private static bool Mod(int bit, int vk) => (Volatile.Read(ref _mods) & bit) != 0 || Down(vk);
 
     [DllImport("kernel32.dll")]
     private static extern nint GetModuleHandle(string name);

@@ -60,7 +60,7 @@ public static class RunningApps
                 {
                     if (proc.SessionId != session) continue;
                     // A process needs a main window with a non-blank title.
-                    if (proc.MainWindowHandle == 0 || string.IsNullOrWhiteSpace(proc.MainWindowTitle))
+                    if (proc.MainWindowHandle == IntPtr.Zero || string.IsNullOrWhiteSpace(proc.MainWindowTitle))
                         continue;
                     if (!IsWindowVisible(proc.MainWindowHandle)) continue;
 

@@ -15,7 +15,7 @@ public sealed class SecurityPolicy
 {
     public const string PolicyKeyPath = @"SOFTWARE\Policies\Dorratix\WelveVo";
 
-    public static readonly IReadOnlySet<int> HardBlockedKeys = new HashSet<int>
+    public static readonly IReadOnlyCollection<int> HardBlockedKeys = new HashSet<int>
     {
         VirtualKeys.LButton, VirtualKeys.RButton, VirtualKeys.Cancel, VirtualKeys.MButton,
         VirtualKeys.XButton1, VirtualKeys.XButton2,
@@ -85,8 +85,8 @@ public sealed class SecurityPolicy
         new(DefaultBlockedProcesses, StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _allowed = new(StringComparer.OrdinalIgnoreCase);
 
-    public IReadOnlySet<string> BlockedProcesses => _blocked;
-    public IReadOnlySet<string> AllowedProcesses => _allowed;
+    public IReadOnlyCollection<string> BlockedProcesses => _blocked;
+    public IReadOnlyCollection<string> AllowedProcesses => _allowed;
 
     // ------------------------------------------------------------------ loading
 
@@ -184,7 +184,7 @@ public sealed class SecurityPolicy
         k.GetValue(n) switch
         {
             string[] arr   => arr.Where(x => !string.IsNullOrWhiteSpace(x)),
-            string one     => one.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            string one     => one.Split(new[] { ';', ',' }).Select(x => x.Trim()).Where(x => x.Length > 0),
             _              => Array.Empty<string>(),
         };
 

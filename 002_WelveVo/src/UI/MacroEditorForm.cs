@@ -70,8 +70,7 @@ internal sealed class MacroEditorForm : Form
     private readonly TextBox _abbrev = new TextBox
     {
         Dock = DockStyle.Fill,
-        MaxLength = 20,
-        PlaceholderText = "Optional – type this to expand, e.g. /sig or ;addr"
+        MaxLength = 20
     };
     private readonly ComboBox _category = new ComboBox { Dock = DockStyle.Fill, MaxLength = 40 };
     private readonly NumericUpDown _repeat = new NumericUpDown
@@ -132,7 +131,6 @@ internal sealed class MacroEditorForm : Form
             AutoScroll = false
         };
         _hotkey.ReadOnly = true;
-        _abbrev.PlaceholderText = "e.g. /sig or ;addr";
         var details = new SectionCard { Text = "Details", Glyph = "\uE70F", Dock = DockStyle.Top, Height = 222 };
         var detailsGrid = Grid(2);
         detailsGrid.Controls.Add(Row("Name", _name), 0, 0);

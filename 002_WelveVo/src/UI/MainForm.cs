@@ -505,7 +505,7 @@ internal sealed partial class MainForm : Form
         .Select(m => m.Category).Where(c => !string.IsNullOrWhiteSpace(c))
         .Distinct(StringComparer.OrdinalIgnoreCase);
 
-    private MacroEditorForm Editor(Macro m, bool isNew) => new(m, isNew, _policy, FindConflict, FindAbbrevConflict, Categories());
+    private MacroEditorForm Editor(Macro m, bool creating) => new(m, creating, _policy, FindConflict, FindAbbrevConflict, Categories());
 
     /// <summary>Minimise, count down, then run the selected macro once so the user can see it work.</summary>
     private async Task TestSelectedAsync()

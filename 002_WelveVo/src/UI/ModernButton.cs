@@ -12,6 +12,9 @@ using System.Drawing.Drawing2D;
 /// </summary>
 internal class ModernButton : Button
 {
+    // Mono's Windows Forms has no Control.LogicalToDeviceUnits; this hides it with the same scaling.
+    private new int LogicalToDeviceUnits(int value) => Theme.Scale(value);
+
     [DefaultValue(ButtonVariant.Secondary)]
     public ButtonVariant Variant { get; set; } = ButtonVariant.Secondary;
 

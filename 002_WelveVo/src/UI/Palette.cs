@@ -1,5 +1,4 @@
 using System.Drawing.Drawing2D;
-using WelveVo.Core;
 
 namespace WelveVo.UI;
 

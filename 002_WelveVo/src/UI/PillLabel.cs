@@ -7,6 +7,9 @@ using System.Drawing.Drawing2D;
 /// <summary>Colored pill tag (e.g. status, score) drawn with rounded ends.</summary>
 internal sealed class PillLabel : Label
 {
+    // Mono's Windows Forms has no Control.LogicalToDeviceUnits; this hides it with the same scaling.
+    private new int LogicalToDeviceUnits(int value) => Theme.Scale(value);
+
     public PillLabel()
     {
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);

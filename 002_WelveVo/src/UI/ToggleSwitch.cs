@@ -7,6 +7,9 @@ namespace WelveVo.UI;
 /// <summary>An on/off switch with a smooth slide - used instead of a checkbox where a setting reads as "on/off" rather than "ticked".</summary>
 internal sealed class ToggleSwitch : CheckBox
 {
+    // Mono's Windows Forms has no Control.LogicalToDeviceUnits; this hides it with the same scaling.
+    private new int LogicalToDeviceUnits(int value) => Theme.Scale(value);
+
     private float _anim;
     private string? _desc;
     private readonly System.Windows.Forms.Timer _t = new() { Interval = 12 };
