@@ -11,7 +11,7 @@ mkdir -p "$state"
 [ -f "$state/pid" ] && "$here/stop.sh"
 
 # Mono's store keeps the first certificate of a given subject, so each fresh one gets its own.
-openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/CN=WelveVo licence stand-in $(date +%s%N)" \
+openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/O=WelveVo licence stand-in $(date +%s%N)/CN=127.0.0.1" \
     -addext "subjectAltName=IP:127.0.0.1" -keyout "$state/key.pem" -out "$state/cert.pem" 2>/dev/null
 cert-sync --quiet --user "$state/cert.pem"
 
@@ -37,7 +37,7 @@ var hklm = Microsoft.Win32.Registry.LocalMachine;
 var policy = @"SOFTWARE\Policies\Dorratix\WelveVo";
 if (hklm.OpenSubKey(policy) == null) System.IO.File.WriteAllText(Environment.GetEnvironmentVariable("MARK"), "");
 using (var k = hklm.CreateSubKey(policy)) k.SetValue("LicenceServerUrl", Environment.GetEnvironmentVariable("URL"));
-var mid = Environment.GetEnvironmentVariable("MID");
+var mid = Environment.GetEnvironmentVariable("MID") ?? "";
 using (var c = hklm.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography"))
     if (c.GetValue("MachineGuid") == null && mid.Length >= 32)
         c.SetValue("MachineGuid", new Guid(mid.Substring(0, 32)).ToString());

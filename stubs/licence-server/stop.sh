@@ -16,7 +16,7 @@ if [ -f "$state/cert.pem" ]; then
     for f in "$store"/certs/Trust/*.cer; do
         if cmp -s "$f" "$state/cert.der"; then rm -f "$f"; fi
     done
-    rm -f "$state/cert.pem" "$state/cert.der"
+    rm -f "$state/cert.pem" "$state/cert.der" "$state/key.pem"
 fi
 out=$(MARK="$state/created-policy-key" csharp -e '
 var policy = @"SOFTWARE\Policies\Dorratix\WelveVo";

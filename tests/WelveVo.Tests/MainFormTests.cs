@@ -142,7 +142,8 @@ public sealed class MainFormTests : IDisposable
         var form = new MainForm(policy, false, MachineSettings.Load(), false);
         form.Show();
         // Ready once the store and shared folders are loaded and the buttons leave their busy state.
-        Pump(() => Get<MacroStore?>(form, "_store") is not null && !form.UseWaitCursor);
+        try { Pump(() => Get<MacroStore?>(form, "_store") is not null && !form.UseWaitCursor); }
+        catch (TimeoutException) { throw new TimeoutException($"store={Get<MacroStore?>(form, "_store")} wait={form.UseWaitCursor} status={Get<ToolStripStatusLabel>(form, "_statusStore").Text} banner={Get<Label>(form, "_banner").Text}"); }
         return form;
     }
 
@@ -199,18 +200,35 @@ public sealed class MainFormTests : IDisposable
         }
     }
 
-    /// <summary>Runs the body on its own UI thread with the Windows Forms context, as Program's Main thread has.</summary>
+    /// <summary>
+    /// Runs the body on its own UI thread. Mono's WindowsFormsSynchronizationContext posts to the
+    /// one thread that first made it, so this thread gets a context posting to its own control.
+    /// </summary>
     private static void Ui(Action body)
     {
         Exception? error = null;
+        bool auto = WindowsFormsSynchronizationContext.AutoInstall;
         var t = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            using var marshal = new Control();
+            _ = marshal.Handle;
+            SynchronizationContext.SetSynchronizationContext(new ThreadContext(marshal));
             try { body(); } catch (Exception ex) { error = ex; }
         });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        try
+        {
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            t.Join();
+        }
+        finally { WindowsFormsSynchronizationContext.AutoInstall = auto; }
         if (error is not null) throw new Exception(error.Message, error);
+    }
+
+    private sealed class ThreadContext(Control marshal) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => marshal.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => marshal.Invoke(d, state);
     }
 }

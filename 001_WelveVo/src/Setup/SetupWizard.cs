@@ -102,7 +102,7 @@ namespace WelveVo.Setup
             var footer = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 64, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(0, 14, 28, 0), BackColor = Theme.Surface };
             footer.Controls.AddRange(new Control[] { _next, _back, _cancel });
             _next.Click += (_, _) => Next();
-            _back.Click += (_, _) => Show(_rail.Current - 1);
+            _back.Click += (_, _) => GoTo(_rail.Current - 1);
             _cancel.Click += (_, _) => Close();
 
             var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(36, 28, 36, 12) };
@@ -112,7 +112,7 @@ namespace WelveVo.Setup
             Controls.Add(content);
             Controls.Add(footer);
             Controls.Add(_rail);
-            Show(0);
+            GoTo(0);
         }
 
         /// <summary>Stacks the controls top-down (docking lays out the last added first).</summary>
@@ -171,7 +171,7 @@ namespace WelveVo.Setup
             return problem == null;
         }
 
-        void Show(int step)
+        void GoTo(int step)
         {
             _pages[_rail.Current].Visible = false;
             _rail.Current = step; _rail.Invalidate();
@@ -192,7 +192,7 @@ namespace WelveVo.Setup
             if (step == 1 && !ShowDirProblem()) { _dir.Focus(); return; }
             if (step == 3) { Install(); return; }
             if (step == 5) { Close(); return; }
-            Show(step + 1);
+            GoTo(step + 1);
         }
 
         async void Install()
@@ -209,7 +209,7 @@ namespace WelveVo.Setup
             _o.LicenceKey = _key.Text;
             _o.LicenseFile = _licFile.Text.Trim();
 
-            Show(4);
+            GoTo(4);
             _status.ForeColor = Theme.Text; _progress.Value = 0;
             _installing = true; _cancel.Enabled = false;
             try
@@ -219,7 +219,7 @@ namespace WelveVo.Setup
                 _done.Text = $"WelveVo {Installer.Version} is installed in {_o.InstallDir}.\r\n\r\n" + (_o.StartForAllUsers
                     ? "It starts for every user the next time they sign in."
                     : "Users start it themselves, and each can choose in Options to start it at sign-in.");
-                Show(5);
+                GoTo(5);
             }
             catch (Exception ex)
             {

@@ -46,7 +46,7 @@ public static class LicenseManager
         if (data.ExpiresUtc - now < ExpiryWarning)
             return new LicenseStatus(LicenseState.ExpiringSoon,
                 $"The licence expires on {data.ExpiresUtc:d MMMM yyyy}, in {(int)Math.Ceiling((data.ExpiresUtc - now).TotalDays)} days.", data, path);
-        return new LicenseStatus(LicenseState.Valid, $"{data.Edition} licence, valid until {data.ExpiresUtc:d MMMM yyyy}.", data, path);
+        return new LicenseStatus(LicenseState.Valid, $"Licensed until {data.ExpiresUtc:d MMMM yyyy}.", data, path);
     }
 
     /// <summary>
