@@ -44,7 +44,7 @@ namespace WelveVo.UI
                     g.DrawPath(pen, p);
             }
             if (!string.IsNullOrEmpty(Title))
-                TextRenderer.DrawText(g, Title, Theme.H2, new Point(18, 16), Theme.Text);
+                TextRenderer.DrawText(g, Title, Theme.H2, new Point(18, 16), Theme.Text, TextFormatFlags.NoPrefix);
             if (!string.IsNullOrEmpty(Subtitle))
                 TextRenderer.DrawText(g, Subtitle, Theme.Subtitle, new Point(19, 42), Theme.Muted);
         }
