@@ -202,6 +202,8 @@ public class CoreTests
     public void AuditLog_holds_lines_until_initialised_and_strips_control_characters()
     {
         var dir = TempDir();
+        // The log is process-wide: a window test may have initialised it already.
+        typeof(AuditLog).GetField("_dir", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
         AuditLog.Write("EARLY", "before");
         AuditLog.Initialise(dir);
         AuditLog.Write("SAVE", "two\tcolumns\r\nlines");

@@ -103,7 +103,7 @@ internal sealed partial class MainForm : Form
     {
         Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false,
         BorderStyle = BorderStyle.None, HeaderStyle = ColumnHeaderStyle.Nonclickable, ShowGroups = true,
-        Font = Theme.Base, AccessibleName = "Macros",
+        Font = Theme.Base, AccessibleName = "Macros", BackColor = Theme.Card, ForeColor = Theme.Text,
     };
     private readonly Panel _empty = new() { Dock = DockStyle.Fill, Visible = false };
 
@@ -139,7 +139,7 @@ internal sealed partial class MainForm : Form
     private readonly ModernListView _topList = new()
     {
         Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, BorderStyle = BorderStyle.None,
-        HeaderStyle = ColumnHeaderStyle.Nonclickable, Font = Theme.Base,
+        HeaderStyle = ColumnHeaderStyle.Nonclickable, Font = Theme.Base, BackColor = Theme.Card, ForeColor = Theme.Text,
     };
 
     // ---------------------------------------------------------------- status bar and tray
@@ -171,6 +171,8 @@ internal sealed partial class MainForm : Form
 
         _hotkeys.HotkeyPressed += OnHotkeyPressed;
         _rdp.Pressed += OnTriggerFired;
+        // The expander's hook goes back to the front first, so the bridge's lands just ahead of it.
+        _rdp.BeforeReattach = () => _expander?.Reattach();
         _licenseTimer.Tick += OnLicenseChanged;
         Activated += OnLibraryChanged;
         WatchLicenceFolder();
