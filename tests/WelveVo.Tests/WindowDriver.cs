@@ -69,6 +69,8 @@ internal static class WindowDriver
         Environment.SetEnvironmentVariable("APPDATA", Path.Combine(root, name));
         var policy = SecurityPolicy.Load();
         policy.SharedLibraryPath = Path.Combine(root, "shared");
+        // The window's first-run trial request goes to a closed port on this machine, never out.
+        typeof(SecurityPolicy).GetProperty(nameof(SecurityPolicy.LicenceServerUrl))!.SetValue(policy, "https://127.0.0.1:9/");
         var dir = Environment.ExpandEnvironmentVariables(policy.DataPath);
         Directory.CreateDirectory(dir);
         var store = new MacroStore(Path.Combine(dir, "macros.dat"), policy);
