@@ -151,7 +151,7 @@ EXPORT uint32_t MapVirtualKey(uint32_t code, uint32_t type) { return map_key(cod
 EXPORT uint32_t MapVirtualKeyEx(uint32_t code, uint32_t type, void *hkl) { (void)hkl; return map_key(code, type); }
 
 /* The key for a character: vk in the low byte, 1 (Shift) in the high byte; -1 when the US layout has none. */
-EXPORT int16_t VkKeyScanExW(uint16_t ch, void *hkl)
+EXPORT int16_t VkKeyScanEx(uint16_t ch, void *hkl)
 {
     (void)hkl;
     if (ch >= 'a' && ch <= 'z') return (int16_t)(ch - 'a' + 0x41);
@@ -165,7 +165,6 @@ EXPORT int16_t VkKeyScanExW(uint16_t ch, void *hkl)
     }
     return -1;
 }
-EXPORT int16_t VkKeyScanEx(uint16_t ch, void *hkl) { return VkKeyScanExW(ch, hkl); }
 
 /* Every thread types with US English. */
 EXPORT void *GetKeyboardLayout(uint32_t thread) { (void)thread; return (void *)(intptr_t)0x04090409; }
@@ -207,8 +206,6 @@ EXPORT void *SetWindowsHookEx(int id, HOOKPROC proc, void *module, uint32_t thre
     if (!h) errno = ERROR_NOT_SUPPORTED;
     return (void *)h;
 }
-EXPORT void *SetWindowsHookExW(int id, HOOKPROC proc, void *module, uint32_t thread)
-{ return SetWindowsHookEx(id, proc, module, thread); }
 
 EXPORT BOOL UnhookWindowsHookEx(void *hhk)
 {
@@ -344,20 +341,17 @@ EXPORT BOOL UnhookWinEvent(void *hook)
 /* ------------------------------------------------------------------ kernel32, dwmapi, psapi */
 
 /* Any non-zero module handle satisfies the hook calls. */
-EXPORT void *GetModuleHandleW(const void *name) { (void)name; return (void *)(intptr_t)0x400000; }
-EXPORT void *GetModuleHandle(const void *name) { return GetModuleHandleW(name); }
+EXPORT void *GetModuleHandle(const void *name) { (void)name; return (void *)(intptr_t)0x400000; }
 
 /* Only the delayed form is used (remove at the next restart); there is no restart here, so it is
    accepted and nothing is done. */
-EXPORT BOOL MoveFileExW(const uint16_t *existing, const uint16_t *new_name, int flags)
+EXPORT BOOL MoveFileEx(const uint16_t *existing, const uint16_t *new_name, int flags)
 {
     (void)existing; (void)new_name;
     if (flags & MOVEFILE_DELAY_UNTIL_REBOOT) return 1;
     errno = ERROR_NOT_SUPPORTED;
     return 0;
 }
-EXPORT BOOL MoveFileEx(const uint16_t *existing, const uint16_t *new_name, int flags)
-{ return MoveFileExW(existing, new_name, flags); }
 
 EXPORT BOOL EmptyWorkingSet(void *process) { (void)process; return 1; }
 

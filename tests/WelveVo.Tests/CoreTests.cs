@@ -2,6 +2,9 @@ using System.Text.Json;
 using Microsoft.Win32;
 using WelveVo.Native;
 
+// The stand-in's keyboard, APPDATA and HKLM are process-wide, so no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WelveVo.Tests;
 
 /// <summary>The rules the whole program rests on: policy, the macro file, templates and the small helpers.</summary>
@@ -70,6 +73,9 @@ public class CoreTests
         Assert.Contains("cmd", why);
         Assert.True(p.IsProcessAllowed("notepad.exe", out _));
 
+        bool existed = Registry.LocalMachine.OpenSubKey(SecurityPolicy.PolicyKeyPath) != null;
+        var names = new[] { "AllowedProcesses", "BlockedProcesses", "MaxMacros", "AllowTextMacros", "LicenceServerUrl" };
+        var saved = names.ToDictionary(n => n, n => Registry.LocalMachine.OpenSubKey(SecurityPolicy.PolicyKeyPath)?.GetValue(n));
         using (var k = Registry.LocalMachine.CreateSubKey(SecurityPolicy.PolicyKeyPath))
         {
             k.SetValue("AllowedProcesses", "winword; Notepad.exe, cmd");
@@ -91,7 +97,14 @@ public class CoreTests
             Assert.False(managed.AllowTextMacros);
             Assert.StartsWith("https://", managed.LicenceServerUrl);
         }
-        finally { Registry.LocalMachine.DeleteSubKeyTree(SecurityPolicy.PolicyKeyPath, false); }
+        finally
+        {
+            // The key goes back as it was, so a running licence stand-in keeps its LicenceServerUrl.
+            if (!existed) Registry.LocalMachine.DeleteSubKeyTree(SecurityPolicy.PolicyKeyPath, false);
+            else using (var k = Registry.LocalMachine.CreateSubKey(SecurityPolicy.PolicyKeyPath))
+                foreach (var n in names)
+                    if (saved[n] is { } v) k.SetValue(n, v); else k.DeleteValue(n, false);
+        }
     }
 
     [Fact]

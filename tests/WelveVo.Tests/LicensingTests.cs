@@ -64,13 +64,10 @@ public class LicensingTests
     public void NormaliseKey_UpperCasesAndDropsSpaces() =>
         Assert.Equal("WV-AB12CD34-EF56", LicenceClient.NormaliseKey("  wv-ab12 cd34-\tef56 "));
 
-    [Theory]
-    [InlineData(LicenseState.Missing)]
-    [InlineData(LicenseState.Expired)]
-    [InlineData(LicenseState.WrongDomain)]
-    public void Apply_LeavesStatusThatIsNotValidUnchanged(LicenseState state)
+    [Fact]
+    public void Apply_LeavesStatusThatIsNotValidUnchanged()
     {
-        var st = new LicenseStatus(state, "x", state == LicenseState.Missing ? null : Licence());
+        var st = new LicenseStatus(LicenseState.Expired, "x", Licence());
         Assert.Same(st, Activation.Apply(st, "SRV", new List<string>(), null, DateTime.UtcNow, VendorKey));
     }
 

@@ -111,6 +111,10 @@ public sealed class ProgramTests : IDisposable
         var key = Directory.CreateDirectory(Path.Combine(_root, "registry", "LocalMachine", "software", value.Key));
         File.WriteAllText(Path.Combine(key.FullName, "values.xml"),
             $"<values><value name=\"{value.Name}\" type=\"string\">{value.Value}</value></values>");
+        // A first-run trial request, should one be made, goes to a closed port on this machine.
+        var policy = Directory.CreateDirectory(Path.Combine(_root, "registry", "LocalMachine", "software", "policies", "dorratix", "welvevo"));
+        File.WriteAllText(Path.Combine(policy.FullName, "values.xml"),
+            "<values><value name=\"LicenceServerUrl\" type=\"string\">https://127.0.0.1:9/</value></values>");
         var psi = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WelveVo.exe")}\" {args}") { UseShellExecute = false };
         psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(_root, "registry");
         psi.EnvironmentVariables["APPDATA"] = Path.Combine(_root, "appdata");

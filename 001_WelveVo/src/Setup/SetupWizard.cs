@@ -50,7 +50,7 @@ namespace WelveVo.Setup
         readonly TextBox _licFile = new TextBox();
         readonly ToggleSwitch _hideLic = new ToggleSwitch { Dock = DockStyle.Top, Text = "Hide the Licence page", Description = "Users do not see licence details; WelveVo administrators can still open it." };
         readonly ProgressBar _progress = new ProgressBar { Dock = DockStyle.Top, Height = 22 };
-        readonly Label _status = new Label { Dock = DockStyle.Top, Height = 90, Padding = new Padding(0, 12, 0, 0) };
+        readonly Label _status = new Label { Dock = DockStyle.Top, Height = 90, Padding = new Padding(0, 12, 0, 0), UseMnemonic = false };
         readonly Label _done = new Label { Dock = DockStyle.Top, Height = 120 };
 
         public SetupWizard()

@@ -486,6 +486,7 @@ internal sealed partial class MainForm : Form
             _licenceWatcher.Deleted += OnLicenseChanged;
             _licenceWatcher.Renamed += OnLicenseChanged;
             _licenceWatcher.EnableRaisingEvents = true;
+            Disposed += (_, _) => _licenceWatcher.Dispose();
         }
         catch (Exception ex) { AuditLog.Write("LICENCE_WATCH_FAILED", ex.Message); }
     }
