@@ -20,8 +20,11 @@ public sealed class WindowJobTests : IClassFixture<FakeApps>, IDisposable
     readonly string? _appData = Environment.GetEnvironmentVariable("APPDATA");
     readonly string _log = Path.GetTempFileName();
 
+    readonly FakeApps _apps;
+
     public WindowJobTests(FakeApps apps)
     {
+        _apps = apps;
         Environment.SetEnvironmentVariable("WELVEVO_INPUT_LOG", _log);
         Keyboard.SetForeground(apps.Notepad.Id);
     }
@@ -58,6 +61,23 @@ public sealed class WindowJobTests : IClassFixture<FakeApps>, IDisposable
         Click(Find<ToggleSwitch>(form, "Pause all macros"));
         Assert.True(PressHotkey('K'));
         Pump(() => Log().Length == 4);
+    });
+
+    [Fact]
+    public void RemoteDesktopModeCatchesTheHotkeyWhileAClientIsInFront() => Window(Library(_root, "a", Text("hi", "Letters", null, hotkey: 'K')).Item1, form =>
+    {
+        Licensed(form);
+        Keyboard.SetForeground(_apps.Mstsc.Id);
+        Click(Find<NavButton>(form, "Options"));
+        Click(Find<ToggleSwitch>(form, "Remote Desktop mode"));
+        // The bridge's hook takes the shortcut before the client would, and the macro runs.
+        Keyboard.Chord(true, NativeMethods.VK_LCONTROL, NativeMethods.VK_LMENU);
+        Assert.True(Keyboard.Key('K', true));
+        Keyboard.Key('K', false);
+        Keyboard.Chord(false, NativeMethods.VK_LCONTROL, NativeMethods.VK_LMENU);
+        Ran(form);
+        Assert.Equal(Hi, Log());
+        Assert.True(Get<MacroPlayer>(form, "_player").RemoteDesktopMode);
     });
 
     [Fact]
