@@ -89,6 +89,28 @@ public sealed class MainFormTests : IDisposable
     });
 
     [Fact]
+    public void ClosingHidesToTheTray_ExitIsOnlyOfferedWhenPolicyAllows() => Ui(() =>
+    {
+        var (policy, _) = Library(_root, "a");
+        var form = Open(policy);
+        form.Close();                                       // the person closes the window
+        Assert.False(form.IsDisposed);
+        Assert.False(form.Visible);
+        var tray = Get<NotifyIcon>(form, "_tray");
+        Assert.Equal(new[] { "Open WelveVo", "Pause all macros", "Licence…", "", "Exit" },
+                     tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+        tray.ContextMenuStrip.Items.Cast<ToolStripItem>().First().PerformClick();
+        Assert.True(form.Visible);
+        tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Last().PerformClick();
+        Assert.True(form.IsDisposed);
+
+        typeof(SecurityPolicy).GetProperty(nameof(SecurityPolicy.AllowExit))!.SetValue(policy, false);
+        form = Open(policy);
+        Assert.DoesNotContain("Exit", Get<NotifyIcon>(form, "_tray").ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+        Close(form);
+    });
+
+    [Fact]
     public void ThemePickedInOptionsIsSavedInUserSettings() => Ui(() =>
     {
         var (policy, file) = Library(_root, "a");
