@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.InteropServices;
 using WelveVo.Native;
 using WelveVo.UI;
 using static WelveVo.Tests.WindowDriver;
@@ -10,10 +9,7 @@ namespace WelveVo.Tests;
 [Collection("Keyboard stand-in")] // the stand-in's key state and hook chain are process-wide
 public class EditorTests
 {
-    [DllImport("libwin32stub.so")]
-    static extern int stub_key(int vk, int down, out IntPtr hotkeyHwnd, out int hotkeyId);
-
-    static bool Tap(int vk) { bool swallowed = stub_key(vk, 1, out _, out _) != 0; stub_key(vk, 0, out _, out _); return swallowed; }
+    static bool Tap(int vk) { bool swallowed = Keyboard.Key(vk, true); Keyboard.Key(vk, false); return swallowed; }
 
     static object? Call(object o, string method, params object[] args) =>
         o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, args);

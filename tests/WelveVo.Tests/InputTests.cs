@@ -32,6 +32,20 @@ static class Keyboard
     {
         foreach (var vk in down ? vks : Enumerable.Reverse(vks)) Key(vk, down);
     }
+
+    /// <summary>
+    /// Windows posts WM_HOTKEY to the window; here the same message goes through Mono's own
+    /// message queue for that window, and the pump delivers it to HotkeyManager.WndProc.
+    /// </summary>
+    public static void PostHotkey(IntPtr hwnd, int id)
+    {
+        var swf = typeof(Control).Assembly;
+        var msgType = swf.GetType("System.Windows.Forms.Msg")!;
+        swf.GetType("System.Windows.Forms.XplatUI")!
+            .GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic, null,
+                new[] { typeof(IntPtr), msgType, typeof(IntPtr), typeof(IntPtr) }, null)!
+            .Invoke(null, new[] { hwnd, Enum.ToObject(msgType, NativeMethods.WM_HOTKEY), new IntPtr(id), IntPtr.Zero });
+    }
 }
 
 /// <summary>Running processes whose names the policy allows, blocks, or knows as a Remote Desktop client.</summary>
@@ -180,14 +194,7 @@ public sealed class InputTests : IClassFixture<FakeApps>, IDisposable
         Keyboard.Chord(false, NativeMethods.VK_LCONTROL, NativeMethods.VK_LMENU);
         Assert.Equal(hotkeys.Handle, hwnd);
 
-        // Windows posts WM_HOTKEY to the window; here the same message goes through Mono's own
-        // message queue for that window, and the pump delivers it to HotkeyManager.WndProc.
-        var swf = typeof(Control).Assembly;
-        var msgType = swf.GetType("System.Windows.Forms.Msg")!;
-        swf.GetType("System.Windows.Forms.XplatUI")!
-            .GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic, null,
-                new[] { typeof(IntPtr), msgType, typeof(IntPtr), typeof(IntPtr) }, null)!
-            .Invoke(null, new[] { hwnd, Enum.ToObject(msgType, NativeMethods.WM_HOTKEY), new IntPtr(hotkeyId), IntPtr.Zero });
+        Keyboard.PostHotkey(hwnd, hotkeyId);
         Application.DoEvents();
         Assert.Equal(new[] { id }, pressed);
 

@@ -8,10 +8,7 @@ namespace WelveVo.Tests;
 [Collection("Keyboard stand-in")] // the stand-in's key state and hook chain are process-wide
 public class ServicesTests
 {
-    [DllImport("user32.dll")]
-    static extern int stub_key(int vk, int down, IntPtr hotkeyHwnd, IntPtr hotkeyId);
-
-    static void Hold(int vk, bool down) => stub_key(vk, down ? 1 : 0, IntPtr.Zero, IntPtr.Zero);
+    static void Hold(int vk, bool down) => Keyboard.Key(vk, down);
     static void Key(int vk) { Hold(vk, true); Hold(vk, false); }
     static void Type(string text) { foreach (char c in text) Key(c == ';' ? 0xBA : char.ToUpperInvariant(c)); }
 

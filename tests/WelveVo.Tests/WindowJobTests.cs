@@ -275,11 +275,7 @@ public sealed class WindowJobTests : IClassFixture<FakeApps>, IDisposable
         Keyboard.Key(vk, false);
         Keyboard.Chord(false, NativeMethods.VK_LCONTROL, NativeMethods.VK_LMENU);
         if (hwnd == IntPtr.Zero) return false;
-        var swf = typeof(Control).Assembly;
-        var msgType = swf.GetType("System.Windows.Forms.Msg")!;
-        swf.GetType("System.Windows.Forms.XplatUI")!
-            .GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic, null, new[] { typeof(IntPtr), msgType, typeof(IntPtr), typeof(IntPtr) }, null)!
-            .Invoke(null, new[] { hwnd, Enum.ToObject(msgType, NativeMethods.WM_HOTKEY), new IntPtr(id), IntPtr.Zero });
+        Keyboard.PostHotkey(hwnd, id);
         return true;
     }
 }
