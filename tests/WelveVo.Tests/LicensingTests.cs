@@ -160,6 +160,31 @@ public class LicenceServerTests : IClassFixture<LicenceServerFixture>
     }
 
     [Fact]
+    public void KeyEnteredOnTheLicencePage_ShowsTheServersRefusal() => WindowDriver.Ui(() =>
+    {
+        var root = Path.Combine(Path.GetTempPath(), "welvevo-key-" + Guid.NewGuid().ToString("N"));
+        var appData = Environment.GetEnvironmentVariable("APPDATA");
+        var (policy, _) = WindowDriver.Library(root, "a");
+        typeof(SecurityPolicy).GetProperty(nameof(SecurityPolicy.LicenceServerUrl))!.SetValue(policy, _url);
+        var form = WindowDriver.Open(policy);
+        try
+        {
+            WindowDriver.Click(WindowDriver.Find<WelveVo.UI.NavButton>(form, "Licence"));
+            WindowDriver.Get<TextBox>(form, "_keyBox").Text = "wv-ab12 cd34-ef56";
+            WindowDriver.Click(WindowDriver.Find<Button>(form, "Activate"));
+            var status = WindowDriver.Get<Label>(form, "_keyStatus");
+            WindowDriver.Pump(() => status.Text.StartsWith("The licence server refused the request"));
+            Assert.False(File.Exists(LicenseManager.DefaultProgramDataPath));
+        }
+        finally
+        {
+            WindowDriver.Close(form);
+            Environment.SetEnvironmentVariable("APPDATA", appData);
+            try { Directory.Delete(root, true); } catch { }
+        }
+    });
+
+    [Fact]
     public void ServerCode_IsStableForOneMachineId()
     {
         using var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
