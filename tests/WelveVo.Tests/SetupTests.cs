@@ -74,4 +74,20 @@ m.CreateSubKey(@""SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\WelveVo"")
         Assert.StartsWith("Network (UNC) folders are not allowed.", Installer.ValidateDir(@"\\server\share\WelveVo"));
         Assert.Equal("Choose a folder, not the root of a drive.", Installer.ValidateDir(Path.GetPathRoot(Path.GetTempPath())!));
     }
+
+    [Fact]
+    public void Wizard_stops_at_Install_location_with_the_reason_ValidateDir_gives() => WindowDriver.Ui(() =>
+    {
+        // The wizard is the installer's own class; reached by name so its linked UI types stay apart from WelveVo's.
+        var type = typeof(Installer).Assembly.GetType("WelveVo.Setup.SetupWizard")!;
+        using var wizard = (Form)Activator.CreateInstance(type, nonPublic: true)!;
+        wizard.Show();
+        var next = WindowDriver.Find<Button>(wizard, "Next");
+        WindowDriver.Click(next);                           // Welcome → Install location
+        WindowDriver.Click(next);                           // refused: Mono reports no Windows folder
+        var rail = WindowDriver.Get<Control>(wizard, "_rail");
+        Assert.Equal(1, (int)rail.GetType().GetField("Current")!.GetValue(rail)!);
+        Assert.Equal(Installer.ValidateDir(WindowDriver.Get<TextBox>(wizard, "_dir").Text), WindowDriver.Get<Label>(wizard, "_dirProblem").Text);
+        Assert.NotEqual("", WindowDriver.Get<Label>(wizard, "_dirProblem").Text);
+    });
 }
