@@ -55,13 +55,12 @@ public sealed class UsageStats
             s.Type == StepType.KeyDown && !KeyNames.IsModifier(s.VirtualKey) ? SecondsPerKey : 0);
         lock (_gate)
         {
-            var day = Day(_pending, when);
+            var day = Day(_pending, Key(when));
             day.Runs++;
             day.Seconds += seconds * Math.Max(1, macro.RepeatCount);
             if (isTemplate)
             {
-                string id = macro.Id.ToString("N");
-                day.Templates[id] = day.Templates.TryGetValue(id, out int n) ? n + 1 : 1;
+                Add(day.Templates, macro.Id.ToString("N"), 1);
             }
         }
     }
@@ -126,8 +125,7 @@ public sealed class UsageStats
                 summary.RunsByDay[day] += c.Runs;
                 summary.Runs += c.Runs;
                 seconds += c.Seconds;
-                foreach (var (id, n) in c.Templates)
-                    summary.TemplateRuns[id] = summary.TemplateRuns.TryGetValue(id, out int t) ? t + n : n;
+                foreach (var (id, n) in c.Templates) Add(summary.TemplateRuns, id, n);
             }
             if (active) summary.ActiveUsers++;
         }
@@ -137,22 +135,23 @@ public sealed class UsageStats
 
     private static string Key(DateTime d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    private static DayCounts Day(Dictionary<string, DayCounts> days, DateTime when)
+    private static DayCounts Day(Dictionary<string, DayCounts> days, string key)
     {
-        string key = Key(when);
         if (!days.TryGetValue(key, out var day)) days[key] = day = new DayCounts();
         return day;
     }
+
+    private static void Add(Dictionary<string, int> counts, string id, int n) =>
+        counts[id] = counts.TryGetValue(id, out int t) ? t + n : n;
 
     private static void Merge(Dictionary<string, DayCounts> into, Dictionary<string, DayCounts> from)
     {
         foreach (var (key, c) in from)
         {
-            if (!into.TryGetValue(key, out var day)) into[key] = day = new DayCounts();
+            var day = Day(into, key);
             day.Runs += c.Runs;
             day.Seconds += c.Seconds;
-            foreach (var (id, n) in c.Templates)
-                day.Templates[id] = day.Templates.TryGetValue(id, out int t) ? t + n : n;
+            foreach (var (id, n) in c.Templates) Add(day.Templates, id, n);
         }
     }
 
