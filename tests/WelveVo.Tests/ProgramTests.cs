@@ -41,7 +41,7 @@ public sealed class ProgramTests : IDisposable
             if (saved is null) crypto.DeleteValue("MachineGuid"); else crypto.SetValue("MachineGuid", saved);
         }
 
-        var p = Start("--server-code", (@"microsoft\cryptography", "MachineGuid", guid));
+        var p = Start("--server-code", @"microsoft\cryptography", ("MachineGuid", "string", guid));
         WaitFor(p, () => Windows().Any(w => w.Title == "WelveVo – server code" && w.Viewable));
         // Under X the clipboard is served by the process that set it, for as long as its box is open.
         string? copied = null;
@@ -50,15 +50,26 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Startup_WithStartModeTray_InitialisesWithoutShowingTheWindow()
+    public void Startup_WithStartModeTray_StaysInTheTrayAndGreetsUnlessTheNotificationIsOff()
     {
         var before = Windows().Select(w => w.Id).ToList();
-        var p = Start("--startup", (@"dorratix\welvevo", "StartMode", "Tray"));
-        string logs = Path.Combine(_root, "appdata", "Dorratix", "WelveVo", "Logs");
-        WaitFor(p, () => Directory.Exists(logs) && Directory.GetFiles(logs).Any(f => File.ReadAllText(f).Contains("\tSTART\t")));
-        // START is written after the first Show, so a window that was going to appear is mapped by now.
+        var p = Start("--startup", @"dorratix\welvevo", ("StartMode", "string", "Tray"));
+        WaitFor(p, () => Windows().Any(w => w.Title.StartsWith("WelveVo is running.") && w.Viewable && !before.Contains(w.Id)));
+        // The greeting comes after the first Show, so a window that was going to appear is mapped by now.
         var main = Assert.Single(Windows(), w => w.Title == "WelveVo" && !before.Contains(w.Id));
         Assert.False(main.Viewable);
+        p.Kill();
+        p.WaitForExit();
+        string logs = Path.Combine(_root, "appdata", "Dorratix", "WelveVo", "Logs");
+        Directory.Delete(logs, true);
+
+        // The installer's "Startup notification" switch off: the same start, and no balloon.
+        before = Windows().Select(w => w.Id).ToList();
+        p = Start("--startup", @"dorratix\welvevo", ("StartMode", "string", "Tray"), ("ShowStartupNotification", "int", "0"));
+        WaitFor(p, () => Directory.Exists(logs) && Directory.GetFiles(logs).Any(f => File.ReadAllText(f).Contains("\tSTART\t")));
+        // A greeting follows START within a fraction of a second.
+        for (int i = 0; i < 30; i++, Thread.Sleep(100))
+            Assert.DoesNotContain(Windows(), w => w.Title.StartsWith("WelveVo is running.") && !before.Contains(w.Id));
     }
 
     [Fact]
@@ -105,12 +116,12 @@ public sealed class ProgramTests : IDisposable
         Assert.False(RunningApps.IsExcluded("notepad.exe", policy));
     }
 
-    /// <summary>Starts WelveVo.exe with one HKLM value written in Mono's registry files of its own.</summary>
-    Process Start(string args, (string Key, string Name, string Value) value)
+    /// <summary>Starts WelveVo.exe with the values of one HKLM key written in Mono's registry files of its own.</summary>
+    Process Start(string args, string keyPath, params (string Name, string Type, string Value)[] values)
     {
-        var key = Directory.CreateDirectory(Path.Combine(_root, "registry", "LocalMachine", "software", value.Key));
+        var key = Directory.CreateDirectory(Path.Combine(_root, "registry", "LocalMachine", "software", keyPath));
         File.WriteAllText(Path.Combine(key.FullName, "values.xml"),
-            $"<values><value name=\"{value.Name}\" type=\"string\">{value.Value}</value></values>");
+            "<values>" + string.Concat(values.Select(v => $"<value name=\"{v.Name}\" type=\"{v.Type}\">{v.Value}</value>")) + "</values>");
         // A first-run trial request, should one be made, goes to a closed port on this machine.
         var policy = Directory.CreateDirectory(Path.Combine(_root, "registry", "LocalMachine", "software", "policies", "dorratix", "welvevo"));
         File.WriteAllText(Path.Combine(policy.FullName, "values.xml"),
