@@ -63,6 +63,12 @@ public class CoreTests
         var slow = KeyMacro(Enumerable.Range(0, 4).Select(_ => new MacroStep { Type = StepType.Delay, DelayMs = 10000 }).ToArray());
         Assert.Contains("30s limit", p.ValidateMacro(slow));
         Assert.Contains("Repeat count", p.ValidateMacro(new Macro { Name = "r", Abbreviation = ";r", RepeatCount = 51, Steps = { Down('A') } }));
+        var scoped = KeyMacro(Down('A'), Up('A'));
+        scoped.OnlyInApps.Add("WINWORD.EXE");
+        Assert.Null(p.ValidateMacro(scoped));
+        Assert.Equal(new[] { "WINWORD.EXE" }, scoped.OnlyInApps);     // the scope is kept, and checked
+        scoped.OnlyInApps.Add("cmd");
+        Assert.Contains("blocked application", p.ValidateMacro(scoped));
     }
 
     [Fact]

@@ -130,7 +130,7 @@ public class EditorTests
     [Fact]
     public void Text_snippet_takes_a_variable_and_paste_option_and_saves_one_text_step() => Ui(() =>
     {
-        var form = Open(new Macro { Kind = MacroKind.Text });
+        var form = Open(new Macro { Kind = MacroKind.Text, OnlyInApps = { "winword" } });
         var text = Get<TextBox>(form, "_text");
         text.Text = "Dear  at";
         text.SelectionStart = 5;
@@ -147,6 +147,7 @@ public class EditorTests
         Assert.Equal(DialogResult.OK, form.DialogResult);
         Assert.Equal("Text Dear {date} at", string.Join(",", form.Result.Steps.Select(s => $"{s.Type} {s.Text}")));
         Assert.True(form.Result.PasteText);
+        Assert.Equal(new[] { "winword" }, form.Result.OnlyInApps);   // the form does not edit the scope
     });
 
     [Fact]

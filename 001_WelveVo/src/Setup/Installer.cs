@@ -239,12 +239,17 @@ namespace WelveVo.Setup {
                 u.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
             }
 
-            // Upgrade: remove the previous program files if the folder changed.
+            // Upgrade: remove the previous program files if the folder changed. The folder goes only
+            // once empty, so anything else kept there, such as a licence, stays.
             if (oldDir != null && !string.Equals(Path.GetFullPath(oldDir).TrimEnd('\\'), dir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) {
                 progress(96, "Removing previous installation folder");
                 try {
+                    using (Stream s = typeof(Installer).Assembly.GetManifestResourceStream("payload.zip"))
+                    using (var zip = new System.IO.Compression.ZipArchive(s, System.IO.Compression.ZipArchiveMode.Read))
+                        foreach (var entry in zip.Entries) TryDelete(Path.Combine(oldDir, entry.FullName));
                     TryDelete(Path.Combine(oldDir, AppExe));
                     TryDelete(Path.Combine(oldDir, "Uninstall.exe"));
+                    Directory.Delete(oldDir);
                 } catch {
                 }
             }

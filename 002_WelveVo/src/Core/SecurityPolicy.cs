@@ -280,7 +280,6 @@ public sealed class SecurityPolicy
         if (m.PasteText && !AllowClipboardPaste)
             return "Pasting via the clipboard is disabled by your IT policy.";
 
-        if (m.OnlyInApps is { Count: > 0 }) m.OnlyInApps.Clear();
         foreach (var raw in m.OnlyInApps ?? new List<string>())
         {
             var p = NormaliseProcess(raw);

@@ -225,8 +225,8 @@ internal sealed class MacroEditorForm : Form
         Theme.StyleDialog(this, (isNew ? "New " : "Edit ") + (isText ? "text snippet" : "keystroke macro"),
             isText ? "Type your text once – insert it anywhere with a hotkey or abbreviation" : "Record your keystrokes, then choose how to trigger them",
             isText ? "\uE8D2" : "\uE765");
-        // Cancel goes through CancelButton and never runs OnSave, so Result keeps its original
-        // values.
+        // Cancel goes through CancelButton and never runs OnSave; a save that failed validation has
+        // already written to Result, so callers hand in a copy.
         CancelButton = cancel;
 
         _name.Text = macro.Name;
@@ -668,7 +668,6 @@ internal sealed class MacroEditorForm : Form
         Result.RepeatCount = (int)_repeat.Value;
         // Clipboard paste only applies to text macros and is always false for key sequences.
         Result.PasteText = Result.Kind == MacroKind.Text && _paste.Checked;
-        Result.OnlyInApps = new List<string>();
 
         if (Result.Kind == MacroKind.Text)
         {

@@ -75,9 +75,12 @@ internal sealed partial class MainForm : Form
         }
         // The audit entry is written only when something was added and the save went through, but
         // hotkeys are re-registered in every case.
-        if (added > 0 && Save())
+        bool saved = added > 0 && Save();
+        if (saved)
             AuditLog.Write("IMPORT", $"added={added} rejected={rejected} disabled={disabled}");
         RegisterHotkeys();
+        // Save has already said why it failed, and a declined save reloaded the store without them.
+        if (added > 0 && !saved) return;
         Info($"Imported {added} macro(s)." + (disabled > 0 ? $"\r\n{disabled} were disabled because their hotkey/abbreviation is already in use." : "") + (rejected > 0 ? $"\r\n{rejected} were rejected by security checks or limits." : ""));
     }
 
@@ -206,7 +209,7 @@ internal sealed partial class MainForm : Form
         if (!RequireLicence("change macros")) return;
         if (_viewFolder.HasValue) return;     // shared macros are always on
         var selected = Selected;
-        if (selected is null || _store is null) return;
+        if (selected is null || _store is null || _store.IsReadOnly) return;
         selected.Enabled = !selected.Enabled;
         Save();
         RegisterHotkeys();

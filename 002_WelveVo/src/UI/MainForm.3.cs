@@ -206,7 +206,7 @@ internal sealed partial class MainForm : Form
             _settings.Theme = _themeBox.SelectedIndex switch { 1 => "Light", 2 => "Dark", 3 => "HighContrast", _ => "System" };
             SaveSettings(); Theme.WriteSaved(_settings.Theme); Theme.Apply(Theme.Resolve(_settings.Theme));
         };
-        _remoteDesk.CheckedChanged += (_, _) => { _settings.RemoteDesktopMode = _remoteDesk.Checked; SaveSettings(); RegisterHotkeys(); AuditLog.Write(_remoteDesk.Checked ? "RDP_MODE_ON" : "RDP_MODE_OFF", ""); };
+        _remoteDesk.CheckedChanged += (_, _) => { if (_loadingOptions) return; _settings.RemoteDesktopMode = _remoteDesk.Checked; SaveSettings(); RegisterHotkeys(); AuditLog.Write(_remoteDesk.Checked ? "RDP_MODE_ON" : "RDP_MODE_OFF", ""); };
         _reduceMotion.CheckedChanged += (_, _) => { if (_loadingOptions) return; _settings.ReduceMotion = _reduceMotion.Checked; SaveSettings(); Theme.ReduceMotion = _settings.ReduceMotion || SystemInformation.TerminalServerSession; };
         _cheatEnabled.CheckedChanged += (_, _) => { if (_loadingOptions) return; _settings.CheatSheetEnabled = _cheatEnabled.Checked; SaveSettings(); RegisterHotkeys(); };
         // hold macros while the user records, so the key being recorded doesn't also fire a macro

@@ -193,13 +193,13 @@ internal sealed partial class MainForm : Form
         _licenseBadge.Invalidate();
         _licMessage.Text = _license.Message + (_license.Data is { } d ? "\r\nLicensed to: " + d.Customer : "");
 
-        // Any non-warning valid state hides the banner, which also clears an earlier storage or
-        // load banner.
+        // Any non-warning valid state hides the banner, unless the macros could not be loaded: that
+        // storage or load banner stays.
         if (!_license.AllowsPlayback)
             ShowBanner(_license.Message + "  Macros are switched off.", Theme.Danger);
         else if (_license.IsWarning)
             ShowBanner(_license.Message, Theme.Warning);
-        else
+        else if (_store is { IsReadOnly: false })
             _banner.Visible = false;
 
         // Re-registering after every check is how a lapsed or restored licence switches hotkeys

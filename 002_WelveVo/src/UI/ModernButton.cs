@@ -74,7 +74,8 @@ internal class ModernButton : Button
         int textWidth = string.IsNullOrEmpty(Text) ? 0 : TextRenderer.MeasureText(Text, Font).Width;
         // Icon space is reserved only when a glyph is set and the icon font resolves. This matches
         // OnPaint, which skips the glyph otherwise.
-        int iconWidth = Glyph is not null && Theme.Icons(10f) is not null ? LogicalToDeviceUnits(20) : 0;
+        using Font? icon = Glyph is not null ? Theme.Icons(10f) : null;
+        int iconWidth = icon is not null ? LogicalToDeviceUnits(20) : 0;
         Width = Math.Max(LogicalToDeviceUnits(36), textWidth + iconWidth + LogicalToDeviceUnits(textWidth > 0 ? 28 : 16));
         Height = LogicalToDeviceUnits(36);
     }
