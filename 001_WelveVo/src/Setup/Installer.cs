@@ -247,7 +247,6 @@ namespace WelveVo.Setup {
                     using (Stream s = typeof(Installer).Assembly.GetManifestResourceStream("payload.zip"))
                     using (var zip = new System.IO.Compression.ZipArchive(s, System.IO.Compression.ZipArchiveMode.Read))
                         foreach (var entry in zip.Entries) TryDelete(Path.Combine(oldDir, entry.FullName));
-                    TryDelete(Path.Combine(oldDir, AppExe));
                     TryDelete(Path.Combine(oldDir, "Uninstall.exe"));
                     Directory.Delete(oldDir);
                 } catch {
