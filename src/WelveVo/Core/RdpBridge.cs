@@ -15,7 +15,7 @@ public sealed class RdpBridge : IDisposable
     // -- PInvoke --
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct KB
+    private struct KBDLLHOOKSTRUCT
     {
         /// <summary>
         /// The sequential order must match the native low-level keyboard struct.
@@ -198,15 +198,15 @@ public sealed class RdpBridge : IDisposable
             // Short burst of reinstalls after a client gains focus: at 250, 500 and 750 ms. The
             // timer stops after the third tick, or on the first tick where focus has left a
             // client, and no attach happens on that tick.
-            var b = new System.Windows.Forms.Timer { Interval = 250 };
+            var burstTimer = new System.Windows.Forms.Timer { Interval = 250 };
             int n = 0;
-            b.Tick += (_, _) =>
+            burstTimer.Tick += (_, _) =>
             {
-                if (++n >= 3 || !_clientFocused) { b.Stop(); b.Dispose(); }
+                if (++n >= 3 || !_clientFocused) { burstTimer.Stop(); burstTimer.Dispose(); }
                 // Only while a client is still focused.
                 if (_clientFocused && _winHook != 0) Attach();
             };
-            b.Start();
+            burstTimer.Start();
         }
     }
 
@@ -221,7 +221,7 @@ public sealed class RdpBridge : IDisposable
         {
             if (nCode >= 0)
             {
-                var k = Marshal.PtrToStructure<KB>(lParam);
+                var k = Marshal.PtrToStructure<KBDLLHOOKSTRUCT>(lParam);
                 int m = (int)wParam;
                 int vk = (int)k.vk;
                 bool injected = (k.flags & LLKHF_INJECTED) != 0;

@@ -261,15 +261,15 @@ public sealed class SecurityPolicy
 
         // An empty abbreviation means none; only a non-empty one is checked, and that check also
         // enforces the AllowTextExpansion policy.
-        var ab = !string.IsNullOrEmpty(m.Abbreviation);
-        if (ab)
+        var hasAbbreviation = !string.IsNullOrEmpty(m.Abbreviation);
+        if (hasAbbreviation)
         {
             var abError = ValidateAbbreviation(m.Abbreviation);
             if (abError != null) return abError;
         }
 
         // A macro must be reachable: a global hotkey, and/or an abbreviation.
-        if (m.Trigger == null && !ab) return "Choose a hotkey or an abbreviation for this macro.";
+        if (m.Trigger == null && !hasAbbreviation) return "Choose a hotkey or an abbreviation for this macro.";
 
         if (m.Trigger != null)
         {

@@ -161,8 +161,8 @@ public static class TemplateCodec
 
             // A null or unusable key from the licence refuses every library; nothing is loaded
             // without a signature check.
-            using var public_ = AdminKey.OpenPublic(adminPublicKeyB64);
-            if (public_ == null)
+            using var publicKey = AdminKey.OpenPublic(adminPublicKeyB64);
+            if (publicKey == null)
             {
                 error = "This licence does not include an administrator key.";
                 return null;
@@ -173,7 +173,7 @@ public static class TemplateCodec
 
             // The signature is checked before the payload is deserialised, so unsigned JSON is
             // never turned into objects.
-            if (!public_.VerifyData(payload, signature, HashAlgorithmName.SHA256))
+            if (!publicKey.VerifyData(payload, signature, HashAlgorithmName.SHA256))
             {
                 error = "Templates were not published by an administrator of this organisation (signature invalid).";
                 return null;

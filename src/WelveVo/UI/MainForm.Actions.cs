@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using hk = WelveVo.Core;
 using WelveVo.Core;
 using WelveVo.Licensing;
 using WelveVo.Native;
@@ -14,14 +13,14 @@ internal sealed partial class MainForm : Form
     {
         if (!RequireLicence("import macros")) return;
         if (_store is null || _store.IsReadOnly) return;
-        string? horizon = ExchangeFolder();
-        if (horizon is null) { Info("The exchange folder could not be created."); return; }
+        string? dir = ExchangeFolder();
+        if (dir is null) { Info("The exchange folder could not be created."); return; }
         // Only the 50 most recently written .mhkx files are offered, newest first, so the list
         // index maps straight back into this ordered list.
-        var files = Directory.GetFiles(horizon, "*.mhkx").OrderByDescending(File.GetLastWriteTimeUtc).Take(50).ToList();
+        var files = Directory.GetFiles(dir, "*.mhkx").OrderByDescending(File.GetLastWriteTimeUtc).Take(50).ToList();
         if (files.Count == 0)
         {
-            Info("No macro files found.\r\n\r\nCopy a .mhkx file into this folder, then click Import again:\r\n" + horizon);
+            Info("No macro files found.\r\n\r\nCopy a .mhkx file into this folder, then click Import again:\r\n" + dir);
             return;
         }
         // Pick which file from the exchange folder.
@@ -47,12 +46,12 @@ internal sealed partial class MainForm : Form
             // The size is checked before the file is read, so an oversized file is never loaded
             // into memory; the exception message is what the user sees.
             if (new FileInfo(path).Length > MaxImportBytes) throw new InvalidDataException("File is too large.");
-            incoming = JsonSerializer.Deserialize<MacroLibrary>(File.ReadAllText(path), hk.JsonDefaults.Options);
+            incoming = JsonSerializer.Deserialize<MacroLibrary>(File.ReadAllText(path), JsonDefaults.Options);
         }
         catch (Exception ex) { Info("This file could not be imported: " + ex.Message); return; }
 
         int added = 0, rejected = 0, disabled = 0;
-        foreach (var incomingMacro in incoming?.Macros ?? new List<hk.Macro>())
+        foreach (var incomingMacro in incoming?.Macros ?? new List<Macro>())
         {
             // The limit is checked per macro, so a file that would overflow it is imported in
             // part: the first macros fill the free slots and the rest count as rejected.
@@ -110,14 +109,14 @@ internal sealed partial class MainForm : Form
             string? captured = await ScreenSnip.CaptureTextAsync(this);
             if (captured is null) return; // cancelled
             if (captured.Length == 0) { Info("No text was found in that area. Try snipping a larger area."); return; }
-            NewMacro(hk.MacroKind.Text, prefill: captured);
+            NewMacro(MacroKind.Text, prefill: captured);
         }
         catch (Exception ex) { Info(ex.Message); }
     }
 
-    private void NewMacro(hk.MacroKind kind) => NewMacro(kind, null);
+    private void NewMacro(MacroKind kind) => NewMacro(kind, null);
 
-    private void NewMacro(hk.MacroKind kind, string? prefill)
+    private void NewMacro(MacroKind kind, string? prefill)
     {
         if (!RequireLicence("create macros")) return;
         if (_viewFolder.HasValue) { NewTemplate(kind, prefill); return; }
@@ -127,7 +126,7 @@ internal sealed partial class MainForm : Form
             MessageBox.Show(this, $"You have reached the limit of {_policy.MaxMacros} macros.", "WelveVo", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        var macro = new hk.Macro { Kind = kind };
+        var macro = new Macro { Kind = kind };
         if (prefill is not null)
             macro.Steps = new List<MacroStep> { new() { Type = StepType.Text, Text = TextTokens.Sanitise(prefill) } };
         // The finally block re-registers hotkeys even when the editor is cancelled or throws.
@@ -353,22 +352,22 @@ internal sealed partial class MainForm : Form
         catch { return Environment.UserName; }
     }
 
-    private Task InitSharedAsync(hk.StorageLocation loc)
+    private Task InitSharedAsync(StorageLocation loc)
     {
         _userDir = loc.Directory;
-        _settings = hk.UserSettings.Load(_userDir);
+        _settings = UserSettings.Load(_userDir);
         LoadOptionsFromSettings();
         // Honour a choice made on any machine.
         var pick = Theme.Resolve(_settings.Theme);
         if (pick != Theme.Mode) Theme.Apply(pick);
         if (Theme.ReadSaved() != _settings.Theme) Theme.WriteSaved(_settings.Theme);
         Theme.Changed += OnThemeChanged;
-        _templates = new hk.TemplateStore(_policy, _userDir);
+        _templates = new TemplateStore(_policy, _userDir);
         _startupHideLicence = _templates.PeekHideLicence(_license.Data?.AdminPublicKey);
         _adminPub = AdminPublic;
-        _adminKey = hk.AdminSession.Restore(_userDir, _adminPub);
+        _adminKey = AdminSession.Restore(_userDir, _adminPub);
         if (_policy.AllowUsageStats && _license.Data is not null)
-            _stats = new hk.UsageStats(_policy.SharedLibraryPath, hk.UsageStats.UserId(_license.Data.LicenseId, UserSid()));
+            _stats = new UsageStats(_policy.SharedLibraryPath, UsageStats.UserId(_license.Data.LicenseId, UserSid()));
         ApplyAdminState();
         _ = RefreshTemplatesAsync(force: true);
         StartOnlineCheck();
@@ -453,7 +452,7 @@ internal sealed partial class MainForm : Form
         {
             var spki = Convert.FromBase64String(
                 "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEvwqnGIt0ubsgyI4qbw+d93hh3rGRbc+WrWinqUPLb7nyiz/vqdN8UEh1yOO0hhJa4JToUN5OI8QBHoIzVomyCg==");
-            string user = hk.UsageStats.UserId(lic.CustomerId, UserSid());
+            string user = UsageStats.UserId(lic.CustomerId, UserSid());
             // The cache is keyed to the first five characters of the server code.
             string cache = Path.Combine(_userDir, "licence-check-" + _serverCode[..5] + ".json");
             // Adopt a cached reply when it is newer than the one already held.

@@ -259,7 +259,7 @@ namespace WelveVo.UI
             var g = e.Graphics;
             Theme.Smooth(g);               // the custom-drawn rounded rows below need it too
             var full = new Rectangle(0, e.Bounds.Y, _tree.ClientSize.Width, e.Bounds.Height);
-            using (var sec = new SolidBrush(Theme.Primary)) g.FillRectangle(sec, full);
+            using (var background = new SolidBrush(Theme.Primary)) g.FillRectangle(background, full);
 
             bool section = e.Node.Tag is null;     // e.g. "Right-click here to add a folder"
             bool folder = e.Node.Level == 0;
@@ -276,24 +276,24 @@ namespace WelveVo.UI
                 }
             }
 
-            var text = section ? Color.FromArgb(110, 135, 170) : selected ? Color.White : Color.FromArgb(180, 196, 220);
+            var textColour = section ? Color.FromArgb(110, 135, 170) : selected ? Color.White : Color.FromArgb(180, 196, 220);
             // Folders start at x 22 with the arrow and icon after them; templates are indented to
             // x 62 to line up with the folder names (22 + 20 + 24 = 66 less padding).
             int x = folder ? 22 : 62;
             var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis;
             if (folder && !section)
             {
-                TextRenderer.DrawText(g, e.Node.IsExpanded ? "▾" : "▸", Theme.Base, new Rectangle(x, full.Y, 18, full.Height), text, flags);
+                TextRenderer.DrawText(g, e.Node.IsExpanded ? "▾" : "▸", Theme.Base, new Rectangle(x, full.Y, 18, full.Height), textColour, flags);
                 x += 20;
                 using var folderIcon = Theme.Icons(11f);
                 if (folderIcon is not null)
                 {
-                    TextRenderer.DrawText(g, "\uE8B7", folderIcon, new Rectangle(x, full.Y, 22, full.Height), selected ? Theme.Teal : text, flags | TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, "\uE8B7", folderIcon, new Rectangle(x, full.Y, 22, full.Height), selected ? Theme.Teal : textColour, flags | TextFormatFlags.NoPadding);
                     x += 24;
                 }
             }
             TextRenderer.DrawText(g, e.Node.Text, (folder && !section) ? Theme.Bold : section ? Theme.Small : Theme.Base,
-                new Rectangle(x, full.Y, full.Width - x - 12, full.Height), text, flags);
+                new Rectangle(x, full.Y, full.Width - x - 12, full.Height), textColour, flags);
         }
 
         // ---------- admin state ----------
@@ -490,8 +490,8 @@ namespace WelveVo.UI
             copy.ValidationError = null;
             if (copy.Trigger != null && TemplateConflict(copy.Trigger, copy.Id) is { } clash)
             { Info($"{copy.Trigger} is already used by the template “{clash}”."); return; }
-            if (copy.Abbreviation != null && TemplateAbbrevConflict(copy.Abbreviation, copy.Id) is { } cclash)
-            { Info(cclash); return; }
+            if (copy.Abbreviation != null && TemplateAbbrevConflict(copy.Abbreviation, copy.Id) is { } abbrevClash)
+            { Info(abbrevClash); return; }
 
             var folderId = folders[f].Id;
             if (PublishChange(lib => lib.Folders.First(x => x.Id == folderId).Macros.Add(copy), "publish-macro"))

@@ -72,23 +72,23 @@ namespace WelveVo.UI
             // This is the scale relative to 96 DPI. At 144 DPI it is 1.5: a 24 px margin, a 60 px
             // badge, and a compact threshold of 285 px. (Theme.Scale stands in for DeviceDpi, which
             // Mono's Windows Forms lacks.)
-            float dpi = Theme.Scale(96) / 96f;
-            int iconSize = (int)(16 * dpi), badge = (int)(40 * dpi);
+            float scale = Theme.Scale(96) / 96f;
+            int margin = (int)(16 * scale), badge = (int)(40 * scale);
             // Tiles narrower than 190 logical px drop the badge, and the text starts at the left
             // margin.
-            bool compact = Width < (int)(190 * dpi);
-            var br = new RectangleF(iconSize, (Height - badge) / 2f, badge, badge);
+            bool compact = Width < (int)(190 * scale);
+            var br = new RectangleF(margin, (Height - badge) / 2f, badge, badge);
             if (!compact)
             {
-            using (var p = Theme.RoundPath(br, 10 * dpi))
+            using (var p = Theme.RoundPath(br, 10 * scale))
             using (var b = new SolidBrush(Color.FromArgb(28, Tint)))
                 g.FillPath(b, p);
             using (var fi = Theme.Icons(14))
                 if (fi != null) TextRenderer.DrawText(g, Glyph, fi, Rectangle.Round(br), Tint, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
-            int textX = compact ? iconSize : iconSize + badge + (int)(12 * dpi);
+            int textX = compact ? margin : margin + badge + (int)(12 * scale);
             // The text width never goes below 20 px, even on very narrow tiles.
-            int w = Math.Max(20, Width - textX - iconSize);
+            int w = Math.Max(20, Width - textX - margin);
             var font = Theme.Stat;
             var size = TextRenderer.MeasureText(g, _value, font, Size.Empty, TextFormatFlags.NoPadding);
             Font temp = null;
@@ -107,9 +107,9 @@ namespace WelveVo.UI
             int labelHeight = Math.Min(labelSize.Height, smallHeight * 2);
             // The value and label are centered as one block but never start closer than 6 logical
             // px to the top.
-            int top = Math.Max((int)(6 * dpi), (Height - size.Height - labelHeight) / 2);
+            int top = Math.Max((int)(6 * scale), (Height - size.Height - labelHeight) / 2);
             TextRenderer.DrawText(g, _value, font, new Rectangle(textX, top, w, size.Height), Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
-            TextRenderer.DrawText(g, Label, Theme.Small, new Rectangle(textX + 2, top + size.Height, w - 2, Math.Max(smallHeight, Height - top - size.Height - (int)(4 * dpi))), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+            TextRenderer.DrawText(g, Label, Theme.Small, new Rectangle(textX + 2, top + size.Height, w - 2, Math.Max(smallHeight, Height - top - size.Height - (int)(4 * scale))), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
             // Only the font created for shrinking is disposed. The theme font in `font` is left
             // alone.
             temp?.Dispose();
