@@ -156,8 +156,7 @@ internal sealed class MacroEditorForm : Form
         _enabled.Margin = new Padding(0, 8, 20, 0);
         actions.Controls.Add(_enabled);
         actions.Controls.Add(new Label { Text = "Repeat", AutoSize = true, Margin = new Padding(0, 9, 8, 0), ForeColor = Theme.Muted, BackColor = Theme.Card });
-        var ctrl = new RoundField(_repeat, 34) { Dock = DockStyle.None, Width = 86, Margin = new Padding(0, 0, 20, 0) };
-        actions.Controls.Add(ctrl);
+        actions.Controls.Add(new RoundField(_repeat, 34) { Dock = DockStyle.None, Width = 86, Margin = new Padding(0, 0, 20, 0) });
         if (isText)
         {
             _paste.Margin = new Padding(0, 8, 0, 0);
@@ -289,10 +288,9 @@ internal sealed class MacroEditorForm : Form
         var menu = new ContextMenuStrip();
         foreach (var (tok, desc) in TextTokens.Help)
         {
-            string t = tok, dsc = desc;
-            menu.Items.Add($"{t}    – {dsc}", null, (_, _) =>
+            menu.Items.Add($"{tok}    – {desc}", null, (_, _) =>
             {
-                _text.SelectedText = t; _text.Focus();
+                _text.SelectedText = tok; _text.Focus();
             });
         }
         vars.Click += (_, _) => menu.Show(vars, new Point(0, vars.Height));

@@ -26,7 +26,7 @@ internal sealed partial class MainForm : Form
         // Pick which file from the exchange folder.
         using Form dlg = new Form { Text = "Import macros", StartPosition = FormStartPosition.CenterScreen, Size = new System.Drawing.Size(560, 440), MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, FormBorderStyle = FormBorderStyle.FixedDialog, Icon = Theme.AppIcon() };
         var list = new ListBox { Dock = DockStyle.Fill, Font = Theme.Base, BorderStyle = BorderStyle.None, IntegralHeight = false, ItemHeight = 28 };
-        list.Items.AddRange(files.Select(f => (object)Path.GetFileName(f)).ToArray());
+        list.Items.AddRange(files.Select(f => Path.GetFileName(f)).ToArray());
         list.SelectedIndex = 0;
         var ok = Theme.Btn("Import", "\uE8B5", ButtonVariant.Primary); ok.DialogResult = DialogResult.OK;
         var cancel = Theme.Btn("Cancel", null, ButtonVariant.Secondary); cancel.DialogResult = DialogResult.Cancel;
@@ -51,12 +51,11 @@ internal sealed partial class MainForm : Form
         catch (Exception ex) { Info("This file could not be imported: " + ex.Message); return; }
 
         int added = 0, rejected = 0, disabled = 0;
-        foreach (var incomingMacro in incoming?.Macros ?? new List<Macro>())
+        foreach (var m in incoming?.Macros ?? new List<Macro>())
         {
             // The limit is checked per macro, so a file that would overflow it is imported in
             // part: the first macros fill the free slots and the rest count as rejected.
             if (_store!.Library.Macros.Count >= _policy.MaxMacros) { rejected++; continue; }
-            var m = incomingMacro;
             // A fresh id is set before the conflict checks, so FindConflict and
             // FindAbbrevConflict, which skip m.Id, can never skip an existing macro that happens
             // to share the imported id.

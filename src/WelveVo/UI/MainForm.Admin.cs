@@ -303,8 +303,7 @@ namespace WelveVo.UI
             if (_pageTitle is not null) _pageTitle.Text = folder?.Name ?? "My macros";
             if (folder != null)
             {
-                var sub = _pageSubtitle;
-                sub.Text = $"{(_templates.Library.SectionName)} · {folder.Macros.Count} shared template{(folder.Macros.Count == 1 ? "" : "s")} · " +
+                _pageSubtitle.Text = $"{(_templates.Library.SectionName)} · {folder.Macros.Count} shared template{(folder.Macros.Count == 1 ? "" : "s")} · " +
                                     (IsAdmin ? "changes are published to everyone" : "read-only, published by your administrator");
             }
         }

@@ -110,8 +110,7 @@ internal sealed class ScreenSnip : Form
             using (var g = Graphics.FromImage(full)) g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
             using var snip = new ScreenSnip(full, bounds);
             if (snip.ShowDialog() != DialogResult.OK) return null;
-            var rect = snip.Selection;
-            using var crop = full.Clone(rect, full.PixelFormat);
+            using var crop = full.Clone(snip.Selection, full.PixelFormat);
             // Windows are shown again before OCR so the wait cursor is visible.
             foreach (var f in forms) f.Opacity = 1;
             owner.UseWaitCursor = true;

@@ -63,7 +63,7 @@ internal sealed class ToggleSwitch : CheckBox
 
         int w = LogicalToDeviceUnits(44), h = LogicalToDeviceUnits(24);
         // The track is right-aligned with a 2 px margin and vertically centered.
-        var track = new RectangleF(Width - w - 2, (Height - h) / 2f, w, (float)h);
+        var track = new RectangleF(Width - w - 2, (Height - h) / 2f, w, h);
         Color on = Enabled ? Theme.Accent : Theme.Blend(Theme.Card, Theme.Accent, 0.45f);
         Color off = Enabled ? Theme.Subtle : Theme.Border;
 
