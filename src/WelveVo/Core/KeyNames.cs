@@ -26,12 +26,12 @@ public static class KeyNames
     public static string Name(int vk)
     {
         // The virtual key codes for A–Z and 0–9 equal their ASCII characters.
-        if (vk is >= 0x41 and <= 0x5A) return ((char)vk).ToString();          // A-Z
+        if (vk is >= VirtualKeys.A and <= VirtualKeys.Z) return ((char)vk).ToString();          // A-Z
         if (vk is >= 0x30 and <= 0x39) return ((char)vk).ToString();          // 0-9
         // For example, 0x65 gives "Num 5".
         if (vk is >= 0x60 and <= 0x69) return "Num " + (vk - 0x60);           // numpad 0-9
         // F1 is 0x70, so 0x70 - 0x6F = 1, and 0x87 gives F24.
-        if (vk is >= 0x70 and <= 0x87) return "F" + (vk - 0x6F);              // F1-F24
+        if (vk is >= VirtualKeys.F1 and <= VirtualKeys.F24) return "F" + (vk - 0x6F);              // F1-F24
         if (vk is >= 0xBA and <= 0xE2)                                        // OEM punctuation
         {
             // The character comes from the active keyboard layout, so the same code can show

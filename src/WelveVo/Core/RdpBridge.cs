@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
+using WelveVo.Native;
 
 namespace WelveVo.Core;
 
@@ -65,10 +66,10 @@ public sealed class RdpBridge : IDisposable
 
     private static int ModBit(int vk) => vk switch
     {
-        0x10 or 0xA0 or 0xA1 => 4,  // shift
-        0x11 or 0xA2 or 0xA3 => 1,  // ctrl
-        0x12 or 0xA4 or 0xA5 => 2,  // alt
-        0x5B or 0x5C => 8,          // meta / windows-logo
+        VK_SHIFT or NativeMethods.VK_LSHIFT or NativeMethods.VK_RSHIFT => 4,      // shift
+        VK_CONTROL or NativeMethods.VK_LCONTROL or NativeMethods.VK_RCONTROL => 1, // ctrl
+        VK_MENU or NativeMethods.VK_LMENU or NativeMethods.VK_RMENU => 2,         // alt
+        NativeMethods.VK_LWIN or NativeMethods.VK_RWIN => 8,                      // meta / windows-logo
         _ => 0
     };
     /// <summary>
@@ -164,10 +165,10 @@ public sealed class RdpBridge : IDisposable
         try { BeforeReattach?.Invoke(); }
         catch { }
         Detach();
-        // Handle 13 is the low-level keyboard hook, and thread 0 makes it global. Detaching first
+        // Thread 0 makes the low-level keyboard hook global. Detaching first
         // means each call leaves exactly one hook installed, placed at the start of the hook chain
         // ahead of hooks added since.
-        _hook = SetWindowsHookEx(13, _proc, GetModuleHandle(null!), 0);
+        _hook = SetWindowsHookEx(NativeMethods.WH_KEYBOARD_LL, _proc, GetModuleHandle(null!), 0);
     }
 
     private void Detach()

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 using WelveVo.Core;
+using WelveVo.Native;
 
 namespace WelveVo.UI;
 
@@ -532,9 +533,9 @@ internal sealed class MacroEditorForm : Form
         var added = new List<MacroStep>();
         var held = new List<int>();
         // Left-hand modifier virtual keys (Ctrl, Alt, Shift).
-        if (value.Ctrl) held.Add(0xA2);
-        if (value.Alt) held.Add(0xA4);
-        if (value.Shift) held.Add(0xA0);
+        if (value.Ctrl) held.Add(NativeMethods.VK_LCONTROL);
+        if (value.Alt) held.Add(NativeMethods.VK_LMENU);
+        if (value.Shift) held.Add(NativeMethods.VK_LSHIFT);
         foreach (int k in held) added.Add(new MacroStep { Type = StepType.KeyDown, VirtualKey = k });
         added.Add(new MacroStep { Type = StepType.KeyDown, VirtualKey = value.Key });
         added.Add(new MacroStep { Type = StepType.KeyUp, VirtualKey = value.Key });

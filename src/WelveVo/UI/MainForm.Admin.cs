@@ -187,7 +187,7 @@ namespace WelveVo.UI
                 if (!IsAdmin) { e.Cancel = true; return; }
                 int folders = _templates?.Library.Folders.Count ?? 0;
                 // Matches the limit of 5 folders enforced in AdminAddFolder.
-                add.Enabled = folders < 5;
+                add.Enabled = folders < TemplateLibrary.MaxFolders;
                 ren.Enabled = del.Enabled = ViewFolder is not null;
                 // Publishing works only from My macros (no folder in view), with a selected macro
                 // and at least one target folder.
@@ -424,12 +424,12 @@ namespace WelveVo.UI
         private void AdminAddFolder()
         {
             if (!RequireAdmin()) return;
-            if ((_templates?.Library.Folders.Count ?? 0) >= 5)
+            if ((_templates?.Library.Folders.Count ?? 0) >= TemplateLibrary.MaxFolders)
             {
                 Info("You can have up to 5 folders.");
                 return;
             }
-            string name = Prompt.Text(this, "New folder", "Folders group your shared templates in the left-hand menu", "Folder name", "", 30, false, "\uE8B7");
+            string name = Prompt.Text(this, "New folder", "Folders group your shared templates in the left-hand menu", "Folder name", "", TemplateLibrary.MaxNameLength, false, "\uE8B7");
             if (string.IsNullOrWhiteSpace(name)) return;
 
             var id = Guid.NewGuid();
@@ -445,7 +445,7 @@ namespace WelveVo.UI
         {
             var folder = ViewFolder;
             if (folder is null || !RequireAdmin()) return;
-            string name = Prompt.Text(this, "Rename folder", "Everyone sees the new name straight away", "Folder name", folder.Name, 30, false, "\uE8B7");
+            string name = Prompt.Text(this, "Rename folder", "Everyone sees the new name straight away", "Folder name", folder.Name, TemplateLibrary.MaxNameLength, false, "\uE8B7");
             if (string.IsNullOrWhiteSpace(name) || name == folder.Name) return;
             var id = folder.Id;
             PublishChange(lib => lib.Folders.First(f => f.Id == id).Name = name, "rename-folder");
@@ -467,7 +467,7 @@ namespace WelveVo.UI
         {
             if (!RequireAdmin() || _templates == null) return;
             string name = Prompt.Text(this, "Rename section", "The heading shown above the folders in the left-hand menu, e.g. Practice Templates",
-                                      "Section name", _templates.Library.SectionName, 30, false, "\uE70F");
+                                      "Section name", _templates.Library.SectionName, TemplateLibrary.MaxNameLength, false, "\uE70F");
             if (string.IsNullOrWhiteSpace(name)) return;
             PublishChange(lib => lib.SectionName = name, "rename-section");
         }
