@@ -18,7 +18,7 @@ internal class ModernButton : Button
     [DefaultValue(ButtonVariant.Secondary)]
     public ButtonVariant Variant { get; set; } = ButtonVariant.Secondary;
 
-    /// <summary>Material Symbols ligature drawn before the label.</summary>
+    /// <summary>Icon-font glyph (a Segoe Fluent Icons or MDL2 Assets code point) drawn before the label.</summary>
     [DefaultValue(null)]
     public string? Glyph { get; set; }
 

@@ -12,7 +12,7 @@ internal sealed class NavButton : Control
     /// </summary>
     public bool Selected { get => _selected; set { _selected = value; Invalidate(); } }
 
-    /// <summary>Material Symbols ligature drawn ahead of the label.</summary>
+    /// <summary>Icon-font glyph (a Segoe Fluent Icons or MDL2 Assets code point) drawn ahead of the label.</summary>
     public string Glyph { get; set; } = "";
 
     private bool _hover;
