@@ -146,6 +146,14 @@ public sealed class InputTests : IClassFixture<FakeApps>, IDisposable
         Assert.Equal("No application is active.", (await player.PlayAsync(m)).Message);
 
         Keyboard.SetForeground(_apps.Notepad.Id);
+        var wordOnly = Make(MacroKind.Text, Step(StepType.Text, text: "in word"));
+        wordOnly.OnlyInApps = new List<string> { "WINWORD.EXE" };
+        r = await player.PlayAsync(wordOnly);
+        Assert.False(r.Success);
+        Assert.True(r.OutOfScope);
+        Assert.Contains("only set to run in", r.Message);
+        Assert.Empty(Log());
+
         var first = player.PlayAsync(m);
         Assert.Equal("Another macro is still running.", (await player.PlayAsync(m)).Message);
         Assert.True((await first).Success);

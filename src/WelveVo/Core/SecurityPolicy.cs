@@ -385,7 +385,8 @@ public sealed class SecurityPolicy
         return null;
     }
 
-    public static bool InScope(Macro m, string processName) => true;
+    public static bool InScope(Macro m, string processName) =>
+        m.OnlyInApps is not { Count: > 0 } || m.OnlyInApps.Any(a => NormaliseProcess(a) == processName);
 
     private static string? CheckChord(HashSet<int> down, int vk)
     {
